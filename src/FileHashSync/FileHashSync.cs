@@ -1,0 +1,493 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using UnityEngine;
+
+namespace FileHashSync
+{
+    internal class FileHashSync
+    {
+        private FileSystemWatcher watcher;
+
+        internal static Dictionary<string, string> fileHashes;
+
+        internal static bool needsFullScan;
+
+        internal static bool hashesChanged;
+
+        internal static bool isEnabled;
+
+
+        internal static string watchRoot;
+
+        private static string noSyncPatterns;
+
+        private static string noSyncFiles;
+
+        private static string syncFolders;
+
+        internal void SubscribeSettings()
+        {
+            OdinsWatch.Mian.ServerPluginFolder.SettingChanged += OnSettingChanged;
+            OdinsWatch.Mian.ClientPluginFolder.SettingChanged += OnSettingChanged;
+            OdinsWatch.Mian.NoSyncPatterns.SettingChanged += OnSettingChanged;
+            OdinsWatch.Mian.NoSyncFiles.SettingChanged += OnSettingChanged;
+            OdinsWatch.Mian.SyncFolders.SettingChanged += OnSettingChanged;
+        } 
+
+        /// <summary>
+        /// Only reacts once ZNet exists. It stops the old watcher before clearing hashes, so no
+        /// event writes into the dictionary during the rescan.
+        /// </summary>
+        internal void OnSettingChanged(object sender, EventArgs e)
+        {
+            if (ZNet.instance != null)
+            {
+                if (watcher != null)
+                {
+                    watcher.EnableRaisingEvents = false;
+                    watcher.Dispose();
+                    watcher = null;
+                }
+                needsFullScan = true;
+                fileHashes.Clear();
+                ApplySettings();
+                hashesChanged = true;
+            }
+        }
+
+        internal void ApplySettings()
+        {
+            if (OdinsWatch.Mian.IsClientInstance())
+            {
+                if (!HasCommandLineFlag())
+                {
+                    watchRoot = Path.Combine("BepInEx/plugins", NormalizePath(OdinsWatch.Mian.ClientPluginFolder.Value));
+                }
+                else
+                {
+                    watchRoot = Path.Combine(GetArgumentValue(), NormalizePath(OdinsWatch.Mian.ClientPluginFolder.Value));
+                }
+            }
+            else if (OdinsWatch.Mian.IsServerInstance() || OdinsWatch.Mian.IsLocalInstance())
+            {
+                if (!HasCommandLineFlag())
+                {
+                    watchRoot = Path.Combine("BepInEx/plugins", NormalizePath(OdinsWatch.Mian.ServerPluginFolder.Value));
+                }
+                else
+                {
+                    watchRoot = Path.Combine(GetArgumentValue(), NormalizePath(OdinsWatch.Mian.ServerPluginFolder.Value));
+                }
+            }
+            // An empty setting leaves just "BepInEx", which ShouldSync then matches as a substring
+            // of any path containing it.
+            noSyncPatterns = "BepInEx" + ((!string.IsNullOrWhiteSpace(NormalizePath(OdinsWatch.Mian.NoSyncPatterns.Value))) ? ("plugins" + Path.DirectorySeparatorChar + NormalizePath(OdinsWatch.Mian.NoSyncPatterns.Value)) : string.Empty);
+            noSyncFiles = "BepInEx" + ((!string.IsNullOrWhiteSpace(NormalizePath(OdinsWatch.Mian.NoSyncFiles.Value))) ? ("plugins" + Path.DirectorySeparatorChar + NormalizePath(OdinsWatch.Mian.NoSyncFiles.Value)) : string.Empty);
+            syncFolders = OdinsWatch.Mian.SyncFolders.Value;
+            if (OdinsWatch.Mian.EnableFileSync.Value)
+            {
+                if (watchRoot != string.Empty)
+                {
+                    // The full scan runs once after startup or a setting change. After that, the
+                    // watcher keeps the hashes current.
+                    if (needsFullScan)
+                    {
+                        Log.Logger.LogDebug("Sending local mods to: " + watchRoot);
+                        string[] array = Directory.GetFiles(watchRoot, "*", SearchOption.AllDirectories);
+                        foreach (string filePath in array)
+                        {
+                            UpdateFileHash(filePath);
+                        }
+                        needsFullScan = false;
+                        Log.Logger.LogDebug(watchRoot + " Exiting sending");
+                    }
+                    // The previous watcher is disposed first so two watchers never feed the same
+                    // dictionary.
+                    if (watcher != null)
+                    {
+                        watcher.EnableRaisingEvents = false;
+                        watcher.Dispose();
+                        watcher = null;
+                    }
+                    // Blocks the calling thread for one second before the new watcher starts.
+                    System.Threading.Thread.Sleep(1000);
+                    watcher = new FileSystemWatcher(watchRoot);
+                    watcher.Changed += OnFileChanged;
+                    watcher.Created += OnFileChanged;
+                    watcher.Deleted += OnFileChanged;
+                    watcher.Renamed += OnFileChanged;
+                    watcher.Filter = string.Format("{0}", "*");
+                    watcher.IncludeSubdirectories = true;
+                    watcher.EnableRaisingEvents = true;
+                    Log.Logger.LogDebug("Watching: " + watchRoot);
+                    return;
+                }
+                // Reached when file sync is enabled but the root path is empty.
+                Log.Logger.Error("UID or Plugin folder is empty: " + watchRoot);
+            }
+        }
+
+        /// <summary>
+        /// The existence test comes first because deleted or renamed-away files cannot be opened
+        /// for hashing. Their entry is dropped only if it was tracked.
+        /// </summary>
+        private void OnFileChanged(object sender, FileSystemEventArgs e)
+        {
+            lock (fileHashes)
+            {
+                string arg = GetRelativePath(watchRoot, e.FullPath);
+                if (!File.Exists(e.FullPath))
+                {
+                    if (fileHashes.ContainsKey(arg))
+                    {
+                        fileHashes.Remove(arg);
+                        SaveHashFile();
+                        Log.Logger.LogDebug("File Changed to do deleted: " + e.FullPath);
+                        hashesChanged = true;
+                    }
+                    return;
+                }
+                if (ShouldSync(e.FullPath))
+                {
+                    // A rename is re-hashed only when the new path is already a tracked key.
+                    if (e.ChangeType == WatcherChangeTypes.Renamed)
+                    {
+                        if (fileHashes.ContainsKey(arg))
+                        {
+                            fileHashes.Remove(arg);
+                            UpdateFileHash(e.FullPath);
+                            Log.Logger.LogDebug("File Changed from do renamed to new rename: " + e.FullPath);
+                            hashesChanged = true;
+                            return;
+                        }
+                    }
+                    else if (e.ChangeType == WatcherChangeTypes.Created || e.ChangeType == WatcherChangeTypes.Changed)
+                    {
+                        UpdateFileHash(e.FullPath);
+                        object obj;
+                        switch (e.ChangeType)
+                        {
+                            case WatcherChangeTypes.Created:
+                                obj = "created";
+                                break;
+                            case WatcherChangeTypes.Changed:
+                                obj = "changed";
+                                break;
+                            default:
+                                throw new ArgumentOutOfRangeException();
+                        }
+                        string arg2 = (string)obj;
+                        Log.Logger.LogDebug(string.Concat("File ", e.FullPath, " ", arg2, "."));
+                        hashesChanged = true;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Exact, case-sensitive match on "--mods".
+        /// </summary>
+        internal static bool HasCommandLineFlag()
+        {
+            string[] commandLineArgs = Environment.GetCommandLineArgs();
+            foreach (string text in commandLineArgs)
+            {
+                if (text.Equals("--mods"))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The loop stops one short of the end, so a trailing "--mods" without a value returns
+        /// null. Backslashes become '/' and quotes are stripped from the value.
+        /// </summary>
+        internal static string GetArgumentValue()
+        {
+            string[] commandLineArgs = Environment.GetCommandLineArgs();
+            for (int i = 0; i < commandLineArgs.Length - 1; i++)
+            {
+                if (commandLineArgs[i].Equals("--mods"))
+                {
+                    return commandLineArgs[i + 1].Replace("\\", "/").Replace("\"", string.Empty);
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Returns true only when both dictionaries hold the same keys with equal hash strings.
+        /// When the key counts differ, the mismatch list is the symmetric difference of the two key
+        /// sets. When the counts are equal, it is the client keys that are absent from the server
+        /// or whose hash differs.
+        /// </summary>
+        internal static bool CompareHashes(long sender, Dictionary<string, string> clientHash, Dictionary<string, string> serverHash)
+        {
+            bool result = true;
+            List<string> list = new List<string>();
+            HashSet<string> hashSet = new HashSet<string>(clientHash.Keys);
+            HashSet<string> hashSet2 = new HashSet<string>(serverHash.Keys);
+            string text = ZNet.instance.GetPeer(sender).m_playerName;
+            if (hashSet.Count != hashSet2.Count)
+            {
+                result = false;
+                list.AddRange(hashSet.Except(hashSet2));
+                list.AddRange(hashSet2.Except(hashSet));
+            }
+            else
+            {
+                foreach (KeyValuePair<string, string> item in clientHash)
+                {
+                    if (!hashSet2.Contains(item.Key) || !string.Equals(serverHash[item.Key], item.Value))
+                    {
+                        result = false;
+                        list.Add(item.Key);
+                    }
+                }
+            }
+            if (result)
+            {
+                MessageSender.RpcMessenger.ForwardData(sender, "accepted");
+                Log.Logger.LogInfo($"Player {text} connected with matching regulation.");
+            }
+            else
+            {
+                // Keys in the mismatch list that the server dictionary lacks are reported to the
+                // player with a "missing-" prefix. Keys the client dictionary lacks get an
+                // "extra-" prefix, one RPC message per file.
+                foreach (string item2 in list.Except(serverHash.Keys).ToList())
+                {
+                    MessageSender.RpcMessenger.ForwardData(sender, "missing-" + item2);
+                    Log.Logger.LogWarning($"Player {text} missing file: {item2}");
+                }
+                foreach (string item3 in list.Except(clientHash.Keys).ToList())
+                {
+                    MessageSender.RpcMessenger.ForwardData(sender, "extra-" + item3);
+                    Log.Logger.LogWarning($"Player {text} has extra file(s): {item3}");
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Regulation format is "key:file1,file2;key2:file3". Keys are "client" (every peer),
+        /// "client/steam" (peers whose socket host name is "Steam") or a player name. Listed files
+        /// are removed from a copy, so the caller's dictionary is never modified. For example,
+        /// "client:a.dll;Bob:b.dll" drops a.dll for everyone and also b.dll for the player Bob.
+        /// </summary>
+        internal static Dictionary<string, string> FilterByRegulation(long sender, string regulation, Dictionary<string, string> filehash)
+        {
+            Dictionary<string, string> dictionary = new Dictionary<string, string>(filehash);
+            if (string.IsNullOrWhiteSpace(regulation))
+            {
+                return dictionary;
+            }
+            string arg = ZNet.instance.GetPeer(sender).m_playerName;
+            bool flag = ZNet.instance.GetPeer(sender).m_socket.GetHostName()
+                .Equals("Steam");
+            string[] array = regulation.Split(';');
+            Dictionary<string, List<string>> dictionary2 = new Dictionary<string, List<string>>();
+            string[] array2 = array;
+            foreach (string text in array2)
+            {
+                string[] array3 = text.Split(':');
+                // A single entry without exactly one ':' abandons all filtering and returns the
+                // full copy.
+                if (array3.Length != 2)
+                {
+                    Debug.LogError("Invalid regulation entry: " + regulation);
+                    return dictionary;
+                }
+                string key = array3[0];
+                string[] array4 = array3[1].Split(',');
+                // A key repeated in the regulation keeps only its last file list.
+                dictionary2[key] = array4.ToList();
+            }
+            if (dictionary2.ContainsKey("client"))
+            {
+                List<string> list = dictionary2["client"].Select((string rule) => rule.Split(',')[0]).ToList();
+                foreach (string item in list)
+                {
+                    if (dictionary.ContainsKey(item))
+                    {
+                        dictionary.Remove(item);
+                    }
+                }
+            }
+            if (dictionary2.ContainsKey("client/steam") && flag)
+            {
+                List<string> list2 = dictionary2["client/steam"].Select((string rule) => rule.Split(',')[0]).ToList();
+                foreach (string item2 in list2)
+                {
+                    if (dictionary.ContainsKey(item2))
+                    {
+                        dictionary.Remove(item2);
+                    }
+                }
+            }
+            if (dictionary2.ContainsKey(arg))
+            {
+                List<string> list3 = dictionary2[arg].Select((string rule) => rule.Split(',')[0]).ToList();
+                foreach (string item3 in list3)
+                {
+                    if (dictionary.ContainsKey(item3))
+                    {
+                        dictionary.Remove(item3);
+                    }
+                }
+            }
+            return dictionary;
+        }
+
+        /// <summary>
+        /// async void, so callers such as the full scan return before hashing finishes, and
+        /// exceptions inside the task cannot be observed by them.
+        /// </summary>
+        private async void UpdateFileHash(string filePath)
+        {
+            if (!ShouldSync(filePath))
+            {
+                Log.Logger.LogDebug("Skipping file: " + filePath);
+                return;
+            }
+            await Task.Run(delegate
+            {
+                string a = ComputeFileHash(filePath);
+                // The dictionary is shared with OnFileChanged and other hashing tasks; all reads
+                // and writes go through this lock.
+                lock (fileHashes)
+                {
+                    string key = GetRelativePath(watchRoot, filePath);
+                    // Remove then Add replaces any earlier hash for the same relative path.
+                    if (fileHashes.ContainsKey(key))
+                    {
+                        fileHashes.Remove(key);
+                    }
+                    fileHashes.Add(key, a);
+                    SaveHashFile();
+                }
+            });
+        }
+
+        /// <summary>
+        /// Rewrites the whole file on every call as "relativePath;hash" lines. It is called while
+        /// the fileHashes lock is held, so the enumeration sees a stable dictionary.
+        /// </summary>
+        private void SaveHashFile()
+        {
+            if (OdinsWatch.Mian.WriteHashFile.Value)
+            {
+                // Ensures the config folder exists so the StreamWriter can create the file.
+                Directory.CreateDirectory("BepInEx/config");
+                string path = Path.Combine("BepInEx/config", NormalizePath(OdinsWatch.Mian.HashFileName.Value));
+                lock (this)
+                {
+                    StreamWriter streamWriter = new StreamWriter(path);
+                    try
+                    {
+                        foreach (KeyValuePair<string, string> item in fileHashes)
+                        {
+                            streamWriter.WriteLine($"{item.Key};{item.Value}");
+                        }
+                    }
+                    finally
+                    {
+                        if (streamWriter != null)
+                        {
+                            streamWriter.Dispose();
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Checks run in order. First, a substring match against any no-sync pattern rejects. Next,
+        /// an exact file name match against the no-sync list rejects. An empty folder list then
+        /// accepts everything. Otherwise the first component of the directory name must be one of
+        /// the listed folders.
+        /// </summary>
+        private bool ShouldSync(string filePath)
+        {
+            string[] source = noSyncPatterns.Split(',');
+            string[] array = noSyncFiles.Split(',');
+            string[] folders = syncFolders.Split(',');
+            if (source.Any((string folder) => filePath.Contains(folder)))
+            {
+                Log.Logger.LogDebug("File Pattern no sync: " + filePath);
+                return false;
+            }
+            if (array.Contains(Path.GetFileName(filePath)))
+            {
+                Log.Logger.LogDebug("File no sync: " + filePath);
+                return false;
+            }
+            if (string.IsNullOrWhiteSpace(syncFolders))
+            {
+                Log.Logger.LogDebug("File is sync: " + filePath);
+                return true;
+            }
+            bool flag = !string.IsNullOrWhiteSpace(Path.GetDirectoryName(filePath)) && folders.Contains(Path.GetDirectoryName(filePath).Split(Path.DirectorySeparatorChar)[0]);
+            if (flag)
+            {
+                Log.Logger.LogDebug("File is exluded by folder pattern: " + filePath);
+                return flag;
+            }
+            Log.Logger.LogDebug("File is tagged for sync: " + filePath);
+            return flag;
+        }
+
+        /// <summary>
+        /// The separator appended to the root makes Uri treat it as a directory. Without it, the
+        /// last folder name would be dropped from the relative result. For example, root "/g/p" and
+        /// file "/g/p/a/b.dll" give "a/b.dll", with '/' then swapped for the platform separator.
+        /// </summary>
+        private string GetRelativePath(string rootPath, string filePath)
+        {
+            string text = rootPath;
+            char c = Path.DirectorySeparatorChar;
+            Uri relativeUri = new Uri(text + c);
+            Uri uri = new Uri(filePath);
+            return relativeUri.MakeRelativeUri(uri).ToString().Replace('/', Path.DirectorySeparatorChar);
+        }
+
+        /// <summary>
+        /// Both slash styles become the platform separator, so settings written on either OS
+        /// compare the same.
+        /// </summary>
+        internal static string NormalizePath(string path)
+        {
+            return path.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
+        }
+
+        /// <summary>
+        /// Produces 32 uppercase hex characters with the dashes removed; bytes 0A FF become "0AFF".
+        /// </summary>
+        private string ComputeFileHash(string filePath)
+        {
+            using (MD5 mD = MD5.Create())
+            using (FileStream inputStream = File.OpenRead(filePath))
+            {
+                return BitConverter.ToString(mD.ComputeHash(inputStream)).Replace("-", "");
+            }
+        }
+
+        /// <summary>
+        /// Starts with an empty table and a pending full scan, so the first ApplySettings hashes
+        /// every file.
+        /// </summary>
+        static FileHashSync()
+        {
+            fileHashes = new Dictionary<string, string>();
+            needsFullScan = true;
+            hashesChanged = false;
+            isEnabled = true;
+        }
+    }
+}

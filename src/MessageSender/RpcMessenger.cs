@@ -1,0 +1,334 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using OdinsWatch;
+using ServerStatus;
+using UnityEngine;
+using Logger = Log.Logger;
+
+namespace MessageSender
+{
+    internal class RpcMessenger
+    {
+        private const string DisconnectCommand = "NormalDisconnect";
+        private const string RestartCommand = "Restart";
+        private const string AcceptedResponse = "Validated";
+        private const string ViolationReport = "Violation";
+        private const string DetectionReport = "Detection";
+        private const string OutsideWindowBroadcast = "Validation is paused right now.";
+        private const string OutsideWindowLog = "Skipped validation outside the allowed window.";
+
+        static Stopwatch sendTimer = new Stopwatch();
+
+        private MonoBehaviour coroutineHost;
+
+        static string lastSentData = null;
+        static int resendIntervalMs = 5000;
+        public static List<ZRpc> VerifiedRpcs = new List<ZRpc>();
+
+        public RpcMessenger(MonoBehaviour MonoBehaviour)
+        {
+            coroutineHost = MonoBehaviour;
+        }
+
+        private static void ShowCenterMessage(string msg)
+        {
+            Player.m_localPlayer.Message(MessageHud.MessageType.Center, msg);
+        }
+
+        public static void BroadcastMessage(string messageText)
+        {
+            UserInfo user = new UserInfo
+            {
+                Name = "SERVER",
+                Gamertag = string.Empty,
+                NetworkUserId = PlatformManager.DistributionPlatform.LocalUser.PlatformUserID
+            };
+
+            var routedRpc = ZRoutedRpc.instance;
+            if (routedRpc == null)
+                return;
+           
+            routedRpc.InvokeRoutedRPC(
+                ZRoutedRpc.Everybody,             // Ziel
+                "ChatMessage",                  // RPC-Name
+                Vector3.zero,                     // Position
+                Talker.Type.Shout,                // MessageType
+                user,                             // UserInfo
+                messageText,                      // Text
+                PlatformManager.DistributionPlatform.LocalUser.PlatformUserID // NetworkUserId
+            );
+        }
+
+        public void RegisterRpcHandlers()
+        {
+            if (ZRoutedRpc.instance != null)
+            {
+                ZRoutedRpc.instance.Register<ZPackage>("ValidatingChecksum", (System.Action<long, ZPackage>)OnLineCommand);
+                ZRoutedRpc.instance.Register<ZPackage>("RequestRestart", (System.Action<long, ZPackage>)OnServerCommand);
+                ZRoutedRpc.instance.Register<ZPackage>("Disconnect", (System.Action<long, ZPackage>)OnHashDictionary);
+                ZRoutedRpc.instance.Register<ZPackage>("RequestDisconnect", (System.Action<long, ZPackage>)OnServerResponse);
+
+                Logger.LogInfo("Registered Routed RPCs");
+                return;
+            }
+            Logger.Error("Unable to register RPC due to null ZRoutedRpc instance");
+        }
+
+        internal static void SendDataToServer(string data)
+        {
+            if (lastSentData == null || data != lastSentData || sendTimer.ElapsedMilliseconds >= resendIntervalMs)
+            {
+                Logger.LogDebug($"Validating CRC: {data}");
+                var package = new ZPackage();
+                package.Write(data);
+                long serverPeerID = ZRoutedRpc.instance.GetServerPeerID();
+                ZRoutedRpc.instance.InvokeRoutedRPC(serverPeerID, "ValidatingChecksum",
+                    new object[] { package });
+                lastSentData = data;
+                sendTimer.Restart();
+            }
+        }
+
+        internal static void SendDataToPeer(long sender, string data)
+        {
+            Logger.LogDebug($"Sending MOD CRC to: {data}");
+            var requestPackage = new ZPackage();
+            requestPackage.Write(data);
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "RequestRestart", new object[] { requestPackage });
+        }
+
+        private void OnLineCommand(long sender, ZPackage pkg)
+        {
+            coroutineHost.StartCoroutine(ProcessLineCommand(sender, pkg));
+        }
+
+        private IEnumerator ProcessLineCommand(long sender, ZPackage pkg)
+        {
+            string data = pkg.ReadString();
+            Logger.LogDebug($"Received report: {data}");
+
+            string[] lines = data.Split(new char[] { '\n' });
+            string playerName = ZNet.instance.GetPeer(sender).m_playerName;
+
+            if (lines.Length == 2 && VipStatusMonitor.IsWithinAllowedWindow())
+            {
+                string reportType = lines[0];
+                string detail = lines[1];
+
+                if (reportType == ViolationReport)
+                {
+                    UnityEngine.Debug.LogWarning($"Player {playerName} reported: {detail}");
+                    if (Mian.ViolationAction.Value == 1)
+                    {
+                        SendDataToPeer(sender, RestartCommand);
+                        ZNet.instance.Kick(playerName);
+                    }
+                    if (Mian.ViolationAction.Value == 2)
+                    {
+                        SendDataToPeer(sender, RestartCommand);
+                        ZNet.instance.Ban(playerName);
+                    }
+
+                    if (Mian.AnnounceViolations.Value == true)
+                    {
+                        BroadcastMessage($"<color=white>{playerName}</color> <color=red>was flagged</color>");
+                    }
+                }
+
+                if (reportType == DetectionReport)
+                {
+                    UnityEngine.Debug.LogError($"Player {playerName} detected: {detail}");
+                    if (Mian.DetectionAction.Value == 1)
+                    {
+                        SendDataToPeer(sender, DisconnectCommand);
+                        ZNet.instance.Kick(playerName);
+                    }
+                    if (Mian.DetectionAction.Value == 2)
+                    {
+                        SendDataToPeer(sender, DisconnectCommand);
+                        ZNet.instance.Ban(playerName);
+                    }
+
+                    if (Mian.AnnounceViolations.Value == true)
+                    {
+                        BroadcastMessage($"<color=white>{playerName}</color> was flagged for {detail}");
+                    }
+                }
+
+                yield return null;
+            }
+
+            if (lines.Length == 2 && !VipStatusMonitor.IsWithinAllowedWindow())
+            {
+                BroadcastMessage(OutsideWindowBroadcast);
+                Logger.LogInfo(OutsideWindowLog);
+                yield return null;
+            }
+        }
+
+        private void OnServerCommand(long sender, ZPackage pkg)
+        {
+            string data = pkg.ReadString();
+            Logger.LogDebug($"Recived {data}");
+
+            if (data != null)
+            {
+                if (data == DisconnectCommand)
+                {
+                    ShowCenterMessage("Getting disconnected by the server!");
+                    return;
+                }
+                if (data == RestartCommand)
+                {
+                    ShowCenterMessage("Getting restarted by the server!");
+                    Application.Quit();
+                }
+            }
+        }
+
+        internal static void SerializeHashDictionary(Dictionary<string, string> hashDictionary)
+        {
+            byte[] buffer;
+            var hashPackage = new ZPackage();
+            hashPackage.Write(hashDictionary.Count);
+            foreach (var kv in hashDictionary)
+            {
+                hashPackage.Write(kv.Key);
+                hashPackage.Write(kv.Value);
+            }
+            buffer = hashPackage.GetArray();
+
+            Logger.LogDebug($"HashDictionaryBeforeLoop: {string.Join("; ", hashDictionary.Select(kv => $"{kv.Key}={kv.Value}"))}");
+
+            var package = new ZPackage();
+            package.Write(buffer);
+
+            long serverPeerID = ZRoutedRpc.instance.GetServerPeerID();
+            if (serverPeerID != 0L)
+            {
+                ZRoutedRpc.instance.InvokeRoutedRPC(serverPeerID, "Disconnect", new object[] { package });
+            }
+        }
+
+        internal static void ForwardData(long sender, string data)
+        {
+            Logger.LogDebug($"Sending server mods to: {data}");
+            var requestPackage = new ZPackage();
+            requestPackage.Write(data);
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "RequestDisconnect", new object[] { requestPackage });
+        }
+
+        private void OnHashDictionary(long sender, ZPackage pkg)
+        {
+            coroutineHost.StartCoroutine(ProcessHashDictionary(sender, pkg));
+        }
+
+        private IEnumerator ProcessHashDictionary(long sender, ZPackage pkg)
+        {
+            byte[] Buffer = pkg.ReadByteArray();
+
+            var hashPackage = new ZPackage(Buffer);
+            int count = hashPackage.ReadInt();
+            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            for (int i = 0; i < count; i++)
+            {
+                string key = hashPackage.ReadString();
+                dictionary[key] = hashPackage.ReadString();
+            }
+
+            Logger.LogDebug($"HashString: {string.Join("; ", dictionary.Select(kv => kv.Key + "=" + kv.Value))}");
+
+            if (Buffer != null && VipStatusMonitor.IsWithinAllowedWindow())
+            {
+                Dictionary<string, string> removeHashes = FileHashSync.FileHashSync.FilterByRegulation(sender, Mian.Regulation.Value, dictionary);
+                Dictionary<string, string> whitelistedHashes = FileHashSync.FileHashSync.FilterByRegulation(sender, Mian.Regulation.Value, FileHashSync.FileHashSync.fileHashes);
+                string playerName = ZNet.instance.GetPeer(sender).m_playerName;
+
+                Logger.LogDebug($"Client \"{playerName}\" - Remove Hashes: {string.Join("; ", removeHashes.Select(kv => kv.Key + "=" + kv.Value))}");
+                Logger.LogDebug($"Whitelisted Hashes: {string.Join("; ", whitelistedHashes.Select(kv => kv.Key + "=" + kv.Value))}");
+
+                if (FileHashSync.FileHashSync.CompareHashes(sender, removeHashes, whitelistedHashes) == false)
+                {
+                    if (Mian.HashMismatchAction.Value == 1)
+                    {
+                        SendDataToPeer(sender, DisconnectCommand);
+                        ZNet.instance.Kick(playerName);
+                    }
+                    if (Mian.HashMismatchAction.Value == 2)
+                    {
+                        SendDataToPeer(sender, DisconnectCommand);
+                        ZNet.instance.Ban(playerName);
+                    }
+                    
+                    if (Mian.AnnounceViolations.Value == true)
+                    {
+                        BroadcastMessage($"<color=white>{playerName}'s</color> cheating files <color=red> have been blacklisted </color>");
+                    }
+                }
+
+                yield return null;
+            }
+
+            if (Buffer != null && !VipStatusMonitor.IsWithinAllowedWindow())
+            {
+                BroadcastMessage(OutsideWindowBroadcast);
+                Logger.LogInfo(OutsideWindowLog);
+                yield return null;
+            }
+        }
+
+        private void OnServerResponse(long sender, ZPackage pkg)
+        {
+            string data = pkg.ReadString();
+            Logger.LogDebug($"Recived response {data}");
+
+            if (data != null)
+            {
+                if (data == AcceptedResponse)
+                {
+                    Logger.LogInfo(data);
+                    return;
+                }
+                if (data != AcceptedResponse)
+                {
+                    Logger.LogWarning(data);
+                }
+            }
+
+        }
+
+        public static void RegisterPeerRpcs(ZNetPeer peer)
+        {
+            Logger.LogDebug("Registering client RPC...");
+            peer.m_rpc.Register<ZPackage>("ValidatingChecksum", new System.Action<ZRpc, ZPackage>(ClientVersion));
+            peer.m_rpc.Register<ZPackage>("MessageReceived", new System.Action<ZRpc, ZPackage>(CheckResult));
+            Logger.LogDebug("Done registering client RPC");
+        }
+
+        public static void ClientVersion(ZRpc rpc, ZPackage pkg)
+        {
+            string data = pkg.ReadString();
+            Logger.LogDebug($"Recived Client version/hash data {data}");
+
+            if (data != "BigBrotherWhitelist")
+            {
+                Logger.LogWarning($"Client added to list and was green-lit.");
+                rpc.Invoke("MessageReceived", new object[] { 3 });
+                return;
+            }
+            else
+            {
+                VerifiedRpcs.Add(rpc);
+                Logger.LogDebug($"Client was added to list.");
+            }
+        }
+
+        public static void CheckResult(ZRpc rpc, ZPackage pkg)
+        {
+            string data = pkg.ReadString();
+            Logger.LogDebug($"Recived Client checksum {data}");
+        }
+    }
+}
