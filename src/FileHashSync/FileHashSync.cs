@@ -83,10 +83,9 @@ namespace FileHashSync
                     watchRoot = Path.Combine(GetArgumentValue(), NormalizePath(OdinsWatch.Mian.ServerPluginFolder.Value));
                 }
             }
-            // An empty setting leaves just "BepInEx", which ShouldSync then matches as a substring
-            // of any path containing it.
-            noSyncPatterns = "BepInEx" + ((!string.IsNullOrWhiteSpace(NormalizePath(OdinsWatch.Mian.NoSyncPatterns.Value))) ? ("plugins" + Path.DirectorySeparatorChar + NormalizePath(OdinsWatch.Mian.NoSyncPatterns.Value)) : string.Empty);
-            noSyncFiles = "BepInEx" + ((!string.IsNullOrWhiteSpace(NormalizePath(OdinsWatch.Mian.NoSyncFiles.Value))) ? ("plugins" + Path.DirectorySeparatorChar + NormalizePath(OdinsWatch.Mian.NoSyncFiles.Value)) : string.Empty);
+            // Patterns are paths under BepInEx/plugins, which ShouldSync puts before each of them.
+            noSyncPatterns = NormalizePath(OdinsWatch.Mian.NoSyncPatterns.Value);
+            noSyncFiles = NormalizePath(OdinsWatch.Mian.NoSyncFiles.Value);
             syncFolders = OdinsWatch.Mian.SyncFolders.Value;
             if (OdinsWatch.Mian.EnableFileSync.Value)
             {
@@ -153,17 +152,13 @@ namespace FileHashSync
                 }
                 if (ShouldSync(e.FullPath))
                 {
-                    // A rename is re-hashed only when the new path is already a tracked key.
+                    // A rename drops the old name's entry and hashes the new name.
                     if (e.ChangeType == WatcherChangeTypes.Renamed)
                     {
-                        if (fileHashes.ContainsKey(arg))
-                        {
-                            fileHashes.Remove(arg);
-                            UpdateFileHash(e.FullPath);
-                            Log.Logger.LogDebug("File Changed from do renamed to new rename: " + e.FullPath);
-                            hashesChanged = true;
-                            return;
-                        }
+                        fileHashes.Remove(GetRelativePath(watchRoot, ((RenamedEventArgs)e).OldFullPath));
+                        UpdateFileHash(e.FullPath);
+                        Log.Logger.LogDebug("File Changed from do renamed to new rename: " + e.FullPath);
+                        return;
                     }
                     else if (e.ChangeType == WatcherChangeTypes.Created || e.ChangeType == WatcherChangeTypes.Changed)
                     {
@@ -182,7 +177,6 @@ namespace FileHashSync
                         }
                         string arg2 = (string)obj;
                         Log.Logger.LogDebug(string.Concat("File ", e.FullPath, " ", arg2, "."));
-                        hashesChanged = true;
                     }
                 }
             }
@@ -225,7 +219,7 @@ namespace FileHashSync
         /// Returns true only when both dictionaries hold the same keys with equal hash strings.
         /// When the key counts differ, the mismatch list is the symmetric difference of the two key
         /// sets. When the counts are equal, it is the client keys that are absent from the server
-        /// or whose hash differs.
+        /// or whose hash differs, and the server keys that are absent from the client.
         /// </summary>
         internal static bool CompareHashes(long sender, Dictionary<string, string> clientHash, Dictionary<string, string> serverHash)
         {
@@ -250,6 +244,7 @@ namespace FileHashSync
                         list.Add(item.Key);
                     }
                 }
+                list.AddRange(hashSet2.Except(hashSet));
             }
             if (result)
             {
@@ -258,18 +253,18 @@ namespace FileHashSync
             }
             else
             {
-                // Keys in the mismatch list that the server dictionary lacks are reported to the
-                // player with a "missing-" prefix. Keys the client dictionary lacks get an
-                // "extra-" prefix, one RPC message per file.
+                // Keys in the mismatch list that the server dictionary lacks are the player's extra
+                // files, reported with an "extra-" prefix. Keys the client dictionary lacks get a
+                // "missing-" prefix, one RPC message per file.
                 foreach (string item2 in list.Except(serverHash.Keys).ToList())
                 {
-                    MessageSender.RpcMessenger.ForwardData(sender, "missing-" + item2);
-                    Log.Logger.LogWarning($"Player {text} missing file: {item2}");
+                    MessageSender.RpcMessenger.ForwardData(sender, "extra-" + item2);
+                    Log.Logger.LogWarning($"Player {text} has extra file(s): {item2}");
                 }
                 foreach (string item3 in list.Except(clientHash.Keys).ToList())
                 {
-                    MessageSender.RpcMessenger.ForwardData(sender, "extra-" + item3);
-                    Log.Logger.LogWarning($"Player {text} has extra file(s): {item3}");
+                    MessageSender.RpcMessenger.ForwardData(sender, "missing-" + item3);
+                    Log.Logger.LogWarning($"Player {text} missing file: {item3}");
                 }
             }
             return result;
@@ -371,6 +366,8 @@ namespace FileHashSync
                     }
                     fileHashes.Add(key, a);
                     SaveHashFile();
+                    // Marked only once the new hash is in, so a client never sends the list without it.
+                    hashesChanged = true;
                 }
             });
         }
@@ -410,15 +407,15 @@ namespace FileHashSync
         /// <summary>
         /// Checks run in order. First, a substring match against any no-sync pattern rejects. Next,
         /// an exact file name match against the no-sync list rejects. An empty folder list then
-        /// accepts everything. Otherwise the first component of the directory name must be one of
-        /// the listed folders.
+        /// accepts everything. Otherwise the first folder of the path relative to the watched folder
+        /// must be one of the listed folders.
         /// </summary>
         private bool ShouldSync(string filePath)
         {
-            string[] source = noSyncPatterns.Split(',');
+            string[] source = noSyncPatterns.Split(',', StringSplitOptions.RemoveEmptyEntries);
             string[] array = noSyncFiles.Split(',');
             string[] folders = syncFolders.Split(',');
-            if (source.Any((string folder) => filePath.Contains(folder)))
+            if (source.Any((string folder) => filePath.Contains(Path.Combine("BepInEx", "plugins", folder))))
             {
                 Log.Logger.LogDebug("File Pattern no sync: " + filePath);
                 return false;
@@ -433,7 +430,8 @@ namespace FileHashSync
                 Log.Logger.LogDebug("File is sync: " + filePath);
                 return true;
             }
-            bool flag = !string.IsNullOrWhiteSpace(Path.GetDirectoryName(filePath)) && folders.Contains(Path.GetDirectoryName(filePath).Split(Path.DirectorySeparatorChar)[0]);
+            string directory = Path.GetDirectoryName(GetRelativePath(watchRoot, filePath));
+            bool flag = !string.IsNullOrWhiteSpace(directory) && folders.Contains(directory.Split(Path.DirectorySeparatorChar)[0]);
             if (flag)
             {
                 Log.Logger.LogDebug("File is exluded by folder pattern: " + filePath);
@@ -447,14 +445,16 @@ namespace FileHashSync
         /// The separator appended to the root makes Uri treat it as a directory. Without it, the
         /// last folder name would be dropped from the relative result. For example, root "/g/p" and
         /// file "/g/p/a/b.dll" give "a/b.dll", with '/' then swapped for the platform separator.
+        /// Both paths are made absolute first, as Uri needs, so a relative root works too, and the
+        /// escapes Uri puts in (a space as %20) are taken out again.
         /// </summary>
         private string GetRelativePath(string rootPath, string filePath)
         {
             string text = rootPath;
             char c = Path.DirectorySeparatorChar;
-            Uri relativeUri = new Uri(text + c);
-            Uri uri = new Uri(filePath);
-            return relativeUri.MakeRelativeUri(uri).ToString().Replace('/', Path.DirectorySeparatorChar);
+            Uri relativeUri = new Uri(Path.GetFullPath(text) + c);
+            Uri uri = new Uri(Path.GetFullPath(filePath));
+            return Uri.UnescapeDataString(relativeUri.MakeRelativeUri(uri).ToString()).Replace('/', Path.DirectorySeparatorChar);
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace MessageSender
     {
         private const string DisconnectCommand = "NormalDisconnect";
         private const string RestartCommand = "Restart";
-        private const string AcceptedResponse = "Validated";
+        private const string AcceptedResponse = "accepted";
         private const string ViolationReport = "Violation";
         private const string DetectionReport = "Detection";
         private const string OutsideWindowBroadcast = "Validation is paused right now.";
@@ -315,7 +315,9 @@ namespace MessageSender
             if (data != "BigBrotherWhitelist")
             {
                 Logger.LogWarning($"Client added to list and was green-lit.");
-                rpc.Invoke("MessageReceived", new object[] { 3 });
+                var answer = new ZPackage();
+                answer.Write("3");
+                rpc.Invoke("MessageReceived", new object[] { answer });
                 return;
             }
             else
