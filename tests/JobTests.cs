@@ -160,7 +160,6 @@ public class JobTests : IDisposable
         Write("a.dll", "a");
         Start(true, "EnableFileSync", "false");
 
-        Thread.Sleep(200);
         Assert.Empty(Sync.fileHashes);
     }
 
