@@ -177,7 +177,10 @@ public class JobTests : IDisposable
         Sync.hashesChanged = false;
         File.Move(Path.Combine(plugins, "new.dll"), Path.Combine(plugins, "moved.dll"));
         WaitFor(() => Sync.fileHashes.ContainsKey("moved.dll") && !Sync.fileHashes.ContainsKey("new.dll"));
-        Assert.True(Sync.hashesChanged);
+        lock (Sync.fileHashes)
+        {
+            Assert.True(Sync.hashesChanged);
+        }
         File.Delete(Path.Combine(plugins, "a.dll"));
         WaitFor(() => !Sync.fileHashes.ContainsKey("a.dll"));
 
