@@ -134,7 +134,13 @@ public class JobTests : IDisposable
         Write("a.dll", "a");
         Write("sub/b.dll", "b");
         Write("My Mod/c.dll", "c");
-        Start(true);
+        Write("held.dll", "h");
+        // Another writer holds held.dll: it is skipped with a warning, and the rest is hashed.
+        using (new FileStream(Path.Combine(plugins, "held.dll"), FileMode.Open, FileAccess.Write, FileShare.None))
+        {
+            Start(true);
+            WaitFor(() => Output.Contains("[Warning] [OdinsWatch] Could not hash BepInEx/plugins/held.dll"));
+        }
 
         WaitFor(() => HashFile().Length == 3);
         Assert.Equal(new[] { $"My Mod/c.dll;{C}", $"a.dll;{A}", $"sub/b.dll;{B}" }, HashFile());
@@ -229,17 +235,19 @@ public class JobTests : IDisposable
         Write("free.dll", "c");
         ZNet net = Start(true, "Regulation", "client:free.dll");
         WaitFor(() => Sync.fileHashes.Count == 3);
-        long ann = net.Connect("Ann", "").m_uid, bob = net.Connect("Bob", "").m_uid;
+        long ann = net.Connect("Ann", "").m_uid, bob = net.Connect("Bob", "").m_uid, cid = net.Connect("Cid", "").m_uid;
 
         ZRoutedRpc.instance.Receive(ann, "Disconnect", Hashes(new Dictionary<string, string> { ["a.dll"] = A, ["b.dll"] = B }));
         ZRoutedRpc.instance.Receive(bob, "Disconnect", Hashes(new Dictionary<string, string> { ["a.dll"] = A, ["x.dll"] = B }));
+        ZRoutedRpc.instance.Receive(cid, "Disconnect", Hashes(new Dictionary<string, string> { ["a.dll"] = A, ["b.dll"] = C }));
 
         Assert.Equal(new[] { "accepted" }, SentTo("Ann", "RequestDisconnect"));
         Assert.Equal(new[] { "extra-x.dll", "missing-b.dll" }, SentTo("Bob", "RequestDisconnect"));
+        Assert.Equal(new[] { "missing-b.dll" }, SentTo("Cid", "RequestDisconnect"));
         Assert.Equal(new[] { "NormalDisconnect" }, SentTo("Bob", "RequestRestart"));
         Assert.Contains("Kicked Bob", Output);
         Assert.DoesNotContain("Kicked Ann", Output);
-        Assert.Contains("Bob's</color> cheating files", SentTo("everybody", "ChatMessage").Single());
+        Assert.Contains(SentTo("everybody", "ChatMessage"), shout => shout.Contains("Bob's</color> cheating files"));
     }
 
     [Fact]

@@ -53,7 +53,10 @@ namespace FileHashSync
                     watcher = null;
                 }
                 needsFullScan = true;
-                fileHashes.Clear();
+                lock (fileHashes)
+                {
+                    fileHashes.Clear();
+                }
                 ApplySettings();
                 hashesChanged = true;
             }
@@ -218,8 +221,9 @@ namespace FileHashSync
         /// <summary>
         /// Returns true only when both dictionaries hold the same keys with equal hash strings.
         /// When the key counts differ, the mismatch list is the symmetric difference of the two key
-        /// sets. When the counts are equal, it is the client keys that are absent from the server
-        /// or whose hash differs, and the server keys that are absent from the client.
+        /// sets and the shared keys whose hash differs. When the counts are equal, it is the client
+        /// keys that are absent from the server or whose hash differs, and the server keys that are
+        /// absent from the client.
         /// </summary>
         internal static bool CompareHashes(long sender, Dictionary<string, string> clientHash, Dictionary<string, string> serverHash)
         {
@@ -233,6 +237,7 @@ namespace FileHashSync
                 result = false;
                 list.AddRange(hashSet.Except(hashSet2));
                 list.AddRange(hashSet2.Except(hashSet));
+                list.AddRange(hashSet.Intersect(hashSet2).Where((string key) => !string.Equals(serverHash[key], clientHash[key])));
             }
             else
             {
@@ -254,14 +259,14 @@ namespace FileHashSync
             else
             {
                 // Keys in the mismatch list that the server dictionary lacks are the player's extra
-                // files, reported with an "extra-" prefix. Keys the client dictionary lacks get a
-                // "missing-" prefix, one RPC message per file.
+                // files, reported with an "extra-" prefix. Keys the server holds (the client lacks the
+                // file, or holds it with another hash) get a "missing-" prefix, one RPC message per file.
                 foreach (string item2 in list.Except(serverHash.Keys).ToList())
                 {
                     MessageSender.RpcMessenger.ForwardData(sender, "extra-" + item2);
                     Log.Logger.LogWarning($"Player {text} has extra file(s): {item2}");
                 }
-                foreach (string item3 in list.Except(clientHash.Keys).ToList())
+                foreach (string item3 in list.Intersect(serverHash.Keys).ToList())
                 {
                     MessageSender.RpcMessenger.ForwardData(sender, "missing-" + item3);
                     Log.Logger.LogWarning($"Player {text} missing file: {item3}");
@@ -341,8 +346,8 @@ namespace FileHashSync
         }
 
         /// <summary>
-        /// async void, so callers such as the full scan return before hashing finishes, and
-        /// exceptions inside the task cannot be observed by them.
+        /// async void, so callers such as the full scan return before hashing finishes. A file that
+        /// cannot be read (held open by another process, or gone) is logged and skipped.
         /// </summary>
         private async void UpdateFileHash(string filePath)
         {
@@ -353,7 +358,16 @@ namespace FileHashSync
             }
             await Task.Run(delegate
             {
-                string a = ComputeFileHash(filePath);
+                string a;
+                try
+                {
+                    a = ComputeFileHash(filePath);
+                }
+                catch (IOException ex)
+                {
+                    Log.Logger.LogWarning("Could not hash " + filePath + ": " + ex.Message);
+                    return;
+                }
                 // The dictionary is shared with OnFileChanged and other hashing tasks; all reads
                 // and writes go through this lock.
                 lock (fileHashes)
