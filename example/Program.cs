@@ -8,7 +8,7 @@ using OdinsWatch;
 using UnityEngine;
 
 bool server = args[0] == "server";
-var plugin = new Mian();
+var plugin = new Main();
 plugin.SendMessage("Awake");
 var net = new ZNet(server);
 if (!server)

@@ -19,7 +19,7 @@ public class JobTests : IDisposable
     private readonly string plugins;
     private readonly StringWriter output = new StringWriter();
     private readonly TextWriter console = Console.Out;
-    private Mian plugin;
+    private Main plugin;
 
     public JobTests()
     {
@@ -50,7 +50,7 @@ public class JobTests : IDisposable
     // Awake with these settings (key, value, ...), then the game in its role and one frame.
     private ZNet Start(bool server, params string[] settings)
     {
-        plugin = new Mian();
+        plugin = new Main();
         plugin.SendMessage("Awake");
         for (int i = 0; i < settings.Length; i += 2)
         {

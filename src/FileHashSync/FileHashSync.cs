@@ -31,11 +31,11 @@ namespace FileHashSync
 
         internal void SubscribeSettings()
         {
-            OdinsWatch.Mian.ServerPluginFolder.SettingChanged += OnSettingChanged;
-            OdinsWatch.Mian.ClientPluginFolder.SettingChanged += OnSettingChanged;
-            OdinsWatch.Mian.NoSyncPatterns.SettingChanged += OnSettingChanged;
-            OdinsWatch.Mian.NoSyncFiles.SettingChanged += OnSettingChanged;
-            OdinsWatch.Mian.SyncFolders.SettingChanged += OnSettingChanged;
+            OdinsWatch.Main.ServerPluginFolder.SettingChanged += OnSettingChanged;
+            OdinsWatch.Main.ClientPluginFolder.SettingChanged += OnSettingChanged;
+            OdinsWatch.Main.NoSyncPatterns.SettingChanged += OnSettingChanged;
+            OdinsWatch.Main.NoSyncFiles.SettingChanged += OnSettingChanged;
+            OdinsWatch.Main.SyncFolders.SettingChanged += OnSettingChanged;
         } 
 
         /// <summary>
@@ -64,33 +64,33 @@ namespace FileHashSync
 
         internal void ApplySettings()
         {
-            if (OdinsWatch.Mian.IsClientInstance())
+            if (OdinsWatch.Main.IsClientInstance())
             {
                 if (!HasCommandLineFlag())
                 {
-                    watchRoot = Path.Combine("BepInEx/plugins", NormalizePath(OdinsWatch.Mian.ClientPluginFolder.Value));
+                    watchRoot = Path.Combine("BepInEx/plugins", NormalizePath(OdinsWatch.Main.ClientPluginFolder.Value));
                 }
                 else
                 {
-                    watchRoot = Path.Combine(GetArgumentValue(), NormalizePath(OdinsWatch.Mian.ClientPluginFolder.Value));
+                    watchRoot = Path.Combine(GetArgumentValue(), NormalizePath(OdinsWatch.Main.ClientPluginFolder.Value));
                 }
             }
-            else if (OdinsWatch.Mian.IsServerInstance() || OdinsWatch.Mian.IsLocalInstance())
+            else if (OdinsWatch.Main.IsServerInstance() || OdinsWatch.Main.IsLocalInstance())
             {
                 if (!HasCommandLineFlag())
                 {
-                    watchRoot = Path.Combine("BepInEx/plugins", NormalizePath(OdinsWatch.Mian.ServerPluginFolder.Value));
+                    watchRoot = Path.Combine("BepInEx/plugins", NormalizePath(OdinsWatch.Main.ServerPluginFolder.Value));
                 }
                 else
                 {
-                    watchRoot = Path.Combine(GetArgumentValue(), NormalizePath(OdinsWatch.Mian.ServerPluginFolder.Value));
+                    watchRoot = Path.Combine(GetArgumentValue(), NormalizePath(OdinsWatch.Main.ServerPluginFolder.Value));
                 }
             }
             // Patterns are paths under BepInEx/plugins, which ShouldSync puts before each of them.
-            noSyncPatterns = NormalizePath(OdinsWatch.Mian.NoSyncPatterns.Value);
-            noSyncFiles = NormalizePath(OdinsWatch.Mian.NoSyncFiles.Value);
-            syncFolders = OdinsWatch.Mian.SyncFolders.Value;
-            if (OdinsWatch.Mian.EnableFileSync.Value)
+            noSyncPatterns = NormalizePath(OdinsWatch.Main.NoSyncPatterns.Value);
+            noSyncFiles = NormalizePath(OdinsWatch.Main.NoSyncFiles.Value);
+            syncFolders = OdinsWatch.Main.SyncFolders.Value;
+            if (OdinsWatch.Main.EnableFileSync.Value)
             {
                 if (watchRoot != string.Empty)
                 {
@@ -392,11 +392,11 @@ namespace FileHashSync
         /// </summary>
         private void SaveHashFile()
         {
-            if (OdinsWatch.Mian.WriteHashFile.Value)
+            if (OdinsWatch.Main.WriteHashFile.Value)
             {
                 // Ensures the config folder exists so the StreamWriter can create the file.
                 Directory.CreateDirectory("BepInEx/config");
-                string path = Path.Combine("BepInEx/config", NormalizePath(OdinsWatch.Mian.HashFileName.Value));
+                string path = Path.Combine("BepInEx/config", NormalizePath(OdinsWatch.Main.HashFileName.Value));
                 lock (this)
                 {
                     StreamWriter streamWriter = new StreamWriter(path);

@@ -12,7 +12,7 @@ internal static class Logger
     public static void LogDebug(string message)
     {
         // Debug output appears only while this config entry is true; the other levels always log.
-        if (Mian.uG7Q0IE6N.Value)
+        if (Main.uG7Q0IE6N.Value)
         {
             UnityEngine.Debug.Log($"[{Debug.PluginName}] {message}");
         }

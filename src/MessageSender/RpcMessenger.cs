@@ -120,18 +120,18 @@ namespace MessageSender
                 if (reportType == ViolationReport)
                 {
                     UnityEngine.Debug.LogWarning($"Player {playerName} reported: {detail}");
-                    if (Mian.ViolationAction.Value == 1)
+                    if (Main.ViolationAction.Value == 1)
                     {
                         SendDataToPeer(sender, RestartCommand);
                         ZNet.instance.Kick(playerName);
                     }
-                    if (Mian.ViolationAction.Value == 2)
+                    if (Main.ViolationAction.Value == 2)
                     {
                         SendDataToPeer(sender, RestartCommand);
                         ZNet.instance.Ban(playerName);
                     }
 
-                    if (Mian.AnnounceViolations.Value == true)
+                    if (Main.AnnounceViolations.Value == true)
                     {
                         BroadcastMessage($"<color=white>{playerName}</color> <color=red>was flagged</color>");
                     }
@@ -140,18 +140,18 @@ namespace MessageSender
                 if (reportType == DetectionReport)
                 {
                     UnityEngine.Debug.LogError($"Player {playerName} detected: {detail}");
-                    if (Mian.DetectionAction.Value == 1)
+                    if (Main.DetectionAction.Value == 1)
                     {
                         SendDataToPeer(sender, DisconnectCommand);
                         ZNet.instance.Kick(playerName);
                     }
-                    if (Mian.DetectionAction.Value == 2)
+                    if (Main.DetectionAction.Value == 2)
                     {
                         SendDataToPeer(sender, DisconnectCommand);
                         ZNet.instance.Ban(playerName);
                     }
 
-                    if (Mian.AnnounceViolations.Value == true)
+                    if (Main.AnnounceViolations.Value == true)
                     {
                         BroadcastMessage($"<color=white>{playerName}</color> was flagged for {detail}");
                     }
@@ -242,8 +242,8 @@ namespace MessageSender
 
             if (Buffer != null && VipStatusMonitor.IsWithinAllowedWindow())
             {
-                Dictionary<string, string> removeHashes = FileHashSync.FileHashSync.FilterByRegulation(sender, Mian.Regulation.Value, dictionary);
-                Dictionary<string, string> whitelistedHashes = FileHashSync.FileHashSync.FilterByRegulation(sender, Mian.Regulation.Value, FileHashSync.FileHashSync.fileHashes);
+                Dictionary<string, string> removeHashes = FileHashSync.FileHashSync.FilterByRegulation(sender, Main.Regulation.Value, dictionary);
+                Dictionary<string, string> whitelistedHashes = FileHashSync.FileHashSync.FilterByRegulation(sender, Main.Regulation.Value, FileHashSync.FileHashSync.fileHashes);
                 string playerName = ZNet.instance.GetPeer(sender).m_playerName;
 
                 Logger.LogDebug($"Client \"{playerName}\" - Remove Hashes: {string.Join("; ", removeHashes.Select(kv => kv.Key + "=" + kv.Value))}");
@@ -251,18 +251,18 @@ namespace MessageSender
 
                 if (FileHashSync.FileHashSync.CompareHashes(sender, removeHashes, whitelistedHashes) == false)
                 {
-                    if (Mian.HashMismatchAction.Value == 1)
+                    if (Main.HashMismatchAction.Value == 1)
                     {
                         SendDataToPeer(sender, DisconnectCommand);
                         ZNet.instance.Kick(playerName);
                     }
-                    if (Mian.HashMismatchAction.Value == 2)
+                    if (Main.HashMismatchAction.Value == 2)
                     {
                         SendDataToPeer(sender, DisconnectCommand);
                         ZNet.instance.Ban(playerName);
                     }
                     
-                    if (Mian.AnnounceViolations.Value == true)
+                    if (Main.AnnounceViolations.Value == true)
                     {
                         BroadcastMessage($"<color=white>{playerName}'s</color> cheating files <color=red> have been blacklisted </color>");
                     }

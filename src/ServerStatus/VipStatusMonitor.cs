@@ -79,11 +79,11 @@ internal class VipStatusMonitor : MonoBehaviour
     {
         while (true)
         {
-            if (Mian.IsLocalInstance() || Mian.IsServerInstance())
+            if (Main.IsLocalInstance() || Main.IsServerInstance())
             {
                 // Either config value being empty skips the request; warningShown limits the
                 // warning to once until a request completes.
-                if (string.IsNullOrEmpty(Mian.tAMoLjsJL.Value) || string.IsNullOrEmpty(Mian.yVrIqqRyr.Value))
+                if (string.IsNullOrEmpty(Main.tAMoLjsJL.Value) || string.IsNullOrEmpty(Main.yVrIqqRyr.Value))
                 {
                     if (!warningShown)
                     {
@@ -94,7 +94,7 @@ internal class VipStatusMonitor : MonoBehaviour
                 }
                 else
                 {
-                    var url = $"https://protectors-stats.service.lanvidor.co/api/v1/stats?steamID={Mian.tAMoLjsJL.Value}&personalToken={Mian.yVrIqqRyr.Value}";
+                    var url = $"https://protectors-stats.service.lanvidor.co/api/v1/stats?steamID={Main.tAMoLjsJL.Value}&personalToken={Main.yVrIqqRyr.Value}";
 
                     var request = UnityWebRequest.Get(url);
                     request.SetRequestHeader("Content-Type", "application/json");

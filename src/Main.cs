@@ -10,7 +10,7 @@ namespace OdinsWatch;
 /// Update hands them the game's state once a game runs.
 /// </summary>
 [BepInPlugin("OdinsWatch", Log.ExternalHelperClass.PluginName, "1.0.0")]
-public class Mian : BaseUnityPlugin
+public class Main : BaseUnityPlugin
 {
     internal static ConfigEntry<bool> uG7Q0IE6N;
     internal static ConfigEntry<bool> AnnounceViolations;
