@@ -9,7 +9,7 @@ namespace OdinsWatch;
 /// The plugin class the loader starts. Awake binds the settings and creates and joins the parts;
 /// Update hands them the game's state once a game runs.
 /// </summary>
-[BepInPlugin("OdinsWatch", Log.ExternalHelperClass.PluginName, "1.0.0")]
+[BepInPlugin("OdinsWatch", Log.PluginInfo.PluginName, "1.0.0")]
 public class Main : BaseUnityPlugin
 {
     internal static ConfigEntry<bool> uG7Q0IE6N;

@@ -1,4 +1,3 @@
-using Debug = Log.ExternalHelperClass;
 using OdinsWatch;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -14,23 +13,23 @@ internal static class Logger
         // Debug output appears only while this config entry is true; the other levels always log.
         if (Main.uG7Q0IE6N.Value)
         {
-            UnityEngine.Debug.Log($"[{Debug.PluginName}] {message}");
+            UnityEngine.Debug.Log($"[{PluginInfo.PluginName}] {message}");
         }
     }
 
     public static void LogInfo(string message)
     {
-        UnityEngine.Debug.Log($"[{Debug.PluginName}] {message}");
+        UnityEngine.Debug.Log($"[{PluginInfo.PluginName}] {message}");
 
     }
 
     public static void LogWarning(string message)
     {
-        UnityEngine.Debug.LogWarning($"[{Debug.PluginName}] {message}");
+        UnityEngine.Debug.LogWarning($"[{PluginInfo.PluginName}] {message}");
     }
 
     public static void Error(string message)
     {
-        UnityEngine.Debug.LogError($"[{Debug.PluginName}] {message}");
+        UnityEngine.Debug.LogError($"[{PluginInfo.PluginName}] {message}");
     }
 }
