@@ -65,10 +65,10 @@ namespace MessageSender
         {
             if (ZRoutedRpc.instance != null)
             {
-                ZRoutedRpc.instance.Register<ZPackage>("ValidatingChecksum", (System.Action<long, ZPackage>)OnLineCommand);
-                ZRoutedRpc.instance.Register<ZPackage>("RequestRestart", (System.Action<long, ZPackage>)OnServerCommand);
-                ZRoutedRpc.instance.Register<ZPackage>("Disconnect", (System.Action<long, ZPackage>)OnHashDictionary);
-                ZRoutedRpc.instance.Register<ZPackage>("RequestDisconnect", (System.Action<long, ZPackage>)OnServerResponse);
+                ZRoutedRpc.instance.Register<ZPackage>("ValidatingChecksum", OnLineCommand);
+                ZRoutedRpc.instance.Register<ZPackage>("RequestRestart", OnServerCommand);
+                ZRoutedRpc.instance.Register<ZPackage>("Disconnect", OnHashDictionary);
+                ZRoutedRpc.instance.Register<ZPackage>("RequestDisconnect", OnServerResponse);
 
                 Logger.LogInfo("Registered Routed RPCs");
                 return;
@@ -84,8 +84,7 @@ namespace MessageSender
                 var package = new ZPackage();
                 package.Write(data);
                 long serverPeerID = ZRoutedRpc.instance.GetServerPeerID();
-                ZRoutedRpc.instance.InvokeRoutedRPC(serverPeerID, "ValidatingChecksum",
-                    new object[] { package });
+                ZRoutedRpc.instance.InvokeRoutedRPC(serverPeerID, "ValidatingChecksum", package);
                 lastSentData = data;
                 sendTimer.Restart();
             }
@@ -96,7 +95,7 @@ namespace MessageSender
             Logger.LogDebug($"Sending MOD CRC to: {data}");
             var requestPackage = new ZPackage();
             requestPackage.Write(data);
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "RequestRestart", new object[] { requestPackage });
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "RequestRestart", requestPackage);
         }
 
         private void OnLineCommand(long sender, ZPackage pkg)
@@ -190,7 +189,6 @@ namespace MessageSender
 
         internal static void SerializeHashDictionary(Dictionary<string, string> hashDictionary)
         {
-            byte[] buffer;
             var hashPackage = new ZPackage();
             hashPackage.Write(hashDictionary.Count);
             foreach (var kv in hashDictionary)
@@ -198,7 +196,7 @@ namespace MessageSender
                 hashPackage.Write(kv.Key);
                 hashPackage.Write(kv.Value);
             }
-            buffer = hashPackage.GetArray();
+            byte[] buffer = hashPackage.GetArray();
 
             Logger.LogDebug($"HashDictionaryBeforeLoop: {string.Join("; ", hashDictionary.Select(kv => $"{kv.Key}={kv.Value}"))}");
 
@@ -208,7 +206,7 @@ namespace MessageSender
             long serverPeerID = ZRoutedRpc.instance.GetServerPeerID();
             if (serverPeerID != 0L)
             {
-                ZRoutedRpc.instance.InvokeRoutedRPC(serverPeerID, "Disconnect", new object[] { package });
+                ZRoutedRpc.instance.InvokeRoutedRPC(serverPeerID, "Disconnect", package);
             }
         }
 
@@ -217,7 +215,7 @@ namespace MessageSender
             Logger.LogDebug($"Sending server mods to: {data}");
             var requestPackage = new ZPackage();
             requestPackage.Write(data);
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "RequestDisconnect", new object[] { requestPackage });
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "RequestDisconnect", requestPackage);
         }
 
         private void OnHashDictionary(long sender, ZPackage pkg)
@@ -227,9 +225,9 @@ namespace MessageSender
 
         private IEnumerator ProcessHashDictionary(long sender, ZPackage pkg)
         {
-            byte[] Buffer = pkg.ReadByteArray();
+            byte[] buffer = pkg.ReadByteArray();
 
-            var hashPackage = new ZPackage(Buffer);
+            var hashPackage = new ZPackage(buffer);
             int count = hashPackage.ReadInt();
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
             for (int i = 0; i < count; i++)
@@ -240,16 +238,16 @@ namespace MessageSender
 
             Logger.LogDebug($"HashString: {string.Join("; ", dictionary.Select(kv => kv.Key + "=" + kv.Value))}");
 
-            if (Buffer != null && VipStatusMonitor.IsWithinAllowedWindow())
+            if (buffer != null && VipStatusMonitor.IsWithinAllowedWindow())
             {
-                Dictionary<string, string> removeHashes = FileHashSync.FileHashSync.FilterByRegulation(sender, Main.Regulation.Value, dictionary);
+                Dictionary<string, string> clientHashes = FileHashSync.FileHashSync.FilterByRegulation(sender, Main.Regulation.Value, dictionary);
                 Dictionary<string, string> whitelistedHashes = FileHashSync.FileHashSync.FilterByRegulation(sender, Main.Regulation.Value, FileHashSync.FileHashSync.fileHashes);
                 string playerName = ZNet.instance.GetPeer(sender).m_playerName;
 
-                Logger.LogDebug($"Client \"{playerName}\" - Remove Hashes: {string.Join("; ", removeHashes.Select(kv => kv.Key + "=" + kv.Value))}");
+                Logger.LogDebug($"Client \"{playerName}\" - Remove Hashes: {string.Join("; ", clientHashes.Select(kv => kv.Key + "=" + kv.Value))}");
                 Logger.LogDebug($"Whitelisted Hashes: {string.Join("; ", whitelistedHashes.Select(kv => kv.Key + "=" + kv.Value))}");
 
-                if (FileHashSync.FileHashSync.CompareHashes(sender, removeHashes, whitelistedHashes) == false)
+                if (FileHashSync.FileHashSync.CompareHashes(sender, clientHashes, whitelistedHashes) == false)
                 {
                     if (Main.HashMismatchAction.Value == 1)
                     {
@@ -271,7 +269,7 @@ namespace MessageSender
                 yield return null;
             }
 
-            if (Buffer != null && !VipStatusMonitor.IsWithinAllowedWindow())
+            if (buffer != null && !VipStatusMonitor.IsWithinAllowedWindow())
             {
                 BroadcastMessage(OutsideWindowBroadcast);
                 Logger.LogInfo(OutsideWindowLog);
@@ -302,8 +300,8 @@ namespace MessageSender
         public static void RegisterPeerRpcs(ZNetPeer peer)
         {
             Logger.LogDebug("Registering client RPC...");
-            peer.m_rpc.Register<ZPackage>("ValidatingChecksum", new System.Action<ZRpc, ZPackage>(ClientVersion));
-            peer.m_rpc.Register<ZPackage>("MessageReceived", new System.Action<ZRpc, ZPackage>(CheckResult));
+            peer.m_rpc.Register<ZPackage>("ValidatingChecksum", ClientVersion);
+            peer.m_rpc.Register<ZPackage>("MessageReceived", CheckResult);
             Logger.LogDebug("Done registering client RPC");
         }
 
@@ -317,7 +315,7 @@ namespace MessageSender
                 Logger.LogWarning($"Client added to list and was green-lit.");
                 var answer = new ZPackage();
                 answer.Write("3");
-                rpc.Invoke("MessageReceived", new object[] { answer });
+                rpc.Invoke("MessageReceived", answer);
                 return;
             }
             else
