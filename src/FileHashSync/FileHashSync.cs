@@ -99,8 +99,7 @@ namespace FileHashSync
                     if (needsFullScan)
                     {
                         Log.Logger.LogDebug("Sending local mods to: " + watchRoot);
-                        string[] array = Directory.GetFiles(watchRoot, "*", SearchOption.AllDirectories);
-                        foreach (string filePath in array)
+                        foreach (string filePath in Directory.GetFiles(watchRoot, "*", SearchOption.AllDirectories))
                         {
                             UpdateFileHash(filePath);
                         }
@@ -122,7 +121,7 @@ namespace FileHashSync
                     watcher.Created += OnFileChanged;
                     watcher.Deleted += OnFileChanged;
                     watcher.Renamed += OnFileChanged;
-                    watcher.Filter = string.Format("{0}", "*");
+                    watcher.Filter = "*";
                     watcher.IncludeSubdirectories = true;
                     watcher.EnableRaisingEvents = true;
                     Log.Logger.LogDebug("Watching: " + watchRoot);
@@ -141,12 +140,12 @@ namespace FileHashSync
         {
             lock (fileHashes)
             {
-                string arg = GetRelativePath(watchRoot, e.FullPath);
+                string key = GetRelativePath(watchRoot, e.FullPath);
                 if (!File.Exists(e.FullPath))
                 {
-                    if (fileHashes.ContainsKey(arg))
+                    if (fileHashes.ContainsKey(key))
                     {
-                        fileHashes.Remove(arg);
+                        fileHashes.Remove(key);
                         SaveHashFile();
                         Log.Logger.LogDebug("File Changed to do deleted: " + e.FullPath);
                         hashesChanged = true;
@@ -166,20 +165,19 @@ namespace FileHashSync
                     else if (e.ChangeType == WatcherChangeTypes.Created || e.ChangeType == WatcherChangeTypes.Changed)
                     {
                         UpdateFileHash(e.FullPath);
-                        object obj;
+                        string change;
                         switch (e.ChangeType)
                         {
                             case WatcherChangeTypes.Created:
-                                obj = "created";
+                                change = "created";
                                 break;
                             case WatcherChangeTypes.Changed:
-                                obj = "changed";
+                                change = "changed";
                                 break;
                             default:
                                 throw new ArgumentOutOfRangeException();
                         }
-                        string arg2 = (string)obj;
-                        Log.Logger.LogDebug(string.Concat("File ", e.FullPath, " ", arg2, "."));
+                        Log.Logger.LogDebug(string.Concat("File ", e.FullPath, " ", change, "."));
                     }
                 }
             }
@@ -191,9 +189,9 @@ namespace FileHashSync
         internal static bool HasCommandLineFlag()
         {
             string[] commandLineArgs = Environment.GetCommandLineArgs();
-            foreach (string text in commandLineArgs)
+            foreach (string arg in commandLineArgs)
             {
-                if (text.Equals("--mods"))
+                if (arg.Equals("--mods"))
                 {
                     return true;
                 }
@@ -229,47 +227,47 @@ namespace FileHashSync
         {
             bool result = true;
             List<string> list = new List<string>();
-            HashSet<string> hashSet = new HashSet<string>(clientHash.Keys);
-            HashSet<string> hashSet2 = new HashSet<string>(serverHash.Keys);
-            string text = ZNet.instance.GetPeer(sender).m_playerName;
-            if (hashSet.Count != hashSet2.Count)
+            HashSet<string> clientKeys = new HashSet<string>(clientHash.Keys);
+            HashSet<string> serverKeys = new HashSet<string>(serverHash.Keys);
+            string playerName = ZNet.instance.GetPeer(sender).m_playerName;
+            if (clientKeys.Count != serverKeys.Count)
             {
                 result = false;
-                list.AddRange(hashSet.Except(hashSet2));
-                list.AddRange(hashSet2.Except(hashSet));
-                list.AddRange(hashSet.Intersect(hashSet2).Where((string key) => !string.Equals(serverHash[key], clientHash[key])));
+                list.AddRange(clientKeys.Except(serverKeys));
+                list.AddRange(serverKeys.Except(clientKeys));
+                list.AddRange(clientKeys.Intersect(serverKeys).Where((string key) => !string.Equals(serverHash[key], clientHash[key])));
             }
             else
             {
                 foreach (KeyValuePair<string, string> item in clientHash)
                 {
-                    if (!hashSet2.Contains(item.Key) || !string.Equals(serverHash[item.Key], item.Value))
+                    if (!serverKeys.Contains(item.Key) || !string.Equals(serverHash[item.Key], item.Value))
                     {
                         result = false;
                         list.Add(item.Key);
                     }
                 }
-                list.AddRange(hashSet2.Except(hashSet));
+                list.AddRange(serverKeys.Except(clientKeys));
             }
             if (result)
             {
                 MessageSender.RpcMessenger.ForwardData(sender, "accepted");
-                Log.Logger.LogInfo($"Player {text} connected with matching regulation.");
+                Log.Logger.LogInfo($"Player {playerName} connected with matching regulation.");
             }
             else
             {
                 // Keys in the mismatch list that the server dictionary lacks are the player's extra
                 // files, reported with an "extra-" prefix. Keys the server holds (the client lacks the
                 // file, or holds it with another hash) get a "missing-" prefix, one RPC message per file.
-                foreach (string item2 in list.Except(serverHash.Keys).ToList())
+                foreach (string file in list.Except(serverHash.Keys).ToList())
                 {
-                    MessageSender.RpcMessenger.ForwardData(sender, "extra-" + item2);
-                    Log.Logger.LogWarning($"Player {text} has extra file(s): {item2}");
+                    MessageSender.RpcMessenger.ForwardData(sender, "extra-" + file);
+                    Log.Logger.LogWarning($"Player {playerName} has extra file(s): {file}");
                 }
-                foreach (string item3 in list.Intersect(serverHash.Keys).ToList())
+                foreach (string file in list.Intersect(serverHash.Keys).ToList())
                 {
-                    MessageSender.RpcMessenger.ForwardData(sender, "missing-" + item3);
-                    Log.Logger.LogWarning($"Player {text} missing file: {item3}");
+                    MessageSender.RpcMessenger.ForwardData(sender, "missing-" + file);
+                    Log.Logger.LogWarning($"Player {playerName} missing file: {file}");
                 }
             }
             return result;
@@ -288,57 +286,53 @@ namespace FileHashSync
             {
                 return dictionary;
             }
-            string arg = ZNet.instance.GetPeer(sender).m_playerName;
-            bool flag = ZNet.instance.GetPeer(sender).m_socket.GetHostName()
+            string playerName = ZNet.instance.GetPeer(sender).m_playerName;
+            bool isSteam = ZNet.instance.GetPeer(sender).m_socket.GetHostName()
                 .Equals("Steam");
-            string[] array = regulation.Split(';');
-            Dictionary<string, List<string>> dictionary2 = new Dictionary<string, List<string>>();
-            string[] array2 = array;
-            foreach (string text in array2)
+            Dictionary<string, List<string>> rules = new Dictionary<string, List<string>>();
+            foreach (string entry in regulation.Split(';'))
             {
-                string[] array3 = text.Split(':');
+                string[] parts = entry.Split(':');
                 // A single entry without exactly one ':' abandons all filtering and returns the
                 // full copy.
-                if (array3.Length != 2)
+                if (parts.Length != 2)
                 {
                     Debug.LogError("Invalid regulation entry: " + regulation);
                     return dictionary;
                 }
-                string key = array3[0];
-                string[] array4 = array3[1].Split(',');
                 // A key repeated in the regulation keeps only its last file list.
-                dictionary2[key] = array4.ToList();
+                rules[parts[0]] = parts[1].Split(',').ToList();
             }
-            if (dictionary2.ContainsKey("client"))
+            if (rules.ContainsKey("client"))
             {
-                List<string> list = dictionary2["client"].Select((string rule) => rule.Split(',')[0]).ToList();
-                foreach (string item in list)
+                List<string> files = rules["client"].Select((string rule) => rule.Split(',')[0]).ToList();
+                foreach (string file in files)
                 {
-                    if (dictionary.ContainsKey(item))
+                    if (dictionary.ContainsKey(file))
                     {
-                        dictionary.Remove(item);
+                        dictionary.Remove(file);
                     }
                 }
             }
-            if (dictionary2.ContainsKey("client/steam") && flag)
+            if (rules.ContainsKey("client/steam") && isSteam)
             {
-                List<string> list2 = dictionary2["client/steam"].Select((string rule) => rule.Split(',')[0]).ToList();
-                foreach (string item2 in list2)
+                List<string> files = rules["client/steam"].Select((string rule) => rule.Split(',')[0]).ToList();
+                foreach (string file in files)
                 {
-                    if (dictionary.ContainsKey(item2))
+                    if (dictionary.ContainsKey(file))
                     {
-                        dictionary.Remove(item2);
+                        dictionary.Remove(file);
                     }
                 }
             }
-            if (dictionary2.ContainsKey(arg))
+            if (rules.ContainsKey(playerName))
             {
-                List<string> list3 = dictionary2[arg].Select((string rule) => rule.Split(',')[0]).ToList();
-                foreach (string item3 in list3)
+                List<string> files = rules[playerName].Select((string rule) => rule.Split(',')[0]).ToList();
+                foreach (string file in files)
                 {
-                    if (dictionary.ContainsKey(item3))
+                    if (dictionary.ContainsKey(file))
                     {
-                        dictionary.Remove(item3);
+                        dictionary.Remove(file);
                     }
                 }
             }
@@ -356,12 +350,12 @@ namespace FileHashSync
                 Log.Logger.LogDebug("Skipping file: " + filePath);
                 return;
             }
-            await Task.Run(delegate
+            await Task.Run(() =>
             {
-                string a;
+                string hash;
                 try
                 {
-                    a = ComputeFileHash(filePath);
+                    hash = ComputeFileHash(filePath);
                 }
                 catch (IOException ex)
                 {
@@ -378,7 +372,7 @@ namespace FileHashSync
                     {
                         fileHashes.Remove(key);
                     }
-                    fileHashes.Add(key, a);
+                    fileHashes.Add(key, hash);
                     SaveHashFile();
                     // Marked only once the new hash is in, so a client never sends the list without it.
                     hashesChanged = true;
@@ -399,19 +393,11 @@ namespace FileHashSync
                 string path = Path.Combine("BepInEx/config", NormalizePath(OdinsWatch.Main.HashFileName.Value));
                 lock (this)
                 {
-                    StreamWriter streamWriter = new StreamWriter(path);
-                    try
+                    using (StreamWriter streamWriter = new StreamWriter(path))
                     {
                         foreach (KeyValuePair<string, string> item in fileHashes)
                         {
                             streamWriter.WriteLine($"{item.Key};{item.Value}");
-                        }
-                    }
-                    finally
-                    {
-                        if (streamWriter != null)
-                        {
-                            streamWriter.Dispose();
                         }
                     }
                 }
@@ -426,15 +412,15 @@ namespace FileHashSync
         /// </summary>
         private bool ShouldSync(string filePath)
         {
-            string[] source = noSyncPatterns.Split(',', StringSplitOptions.RemoveEmptyEntries);
-            string[] array = noSyncFiles.Split(',');
+            string[] patterns = noSyncPatterns.Split(',', StringSplitOptions.RemoveEmptyEntries);
+            string[] fileNames = noSyncFiles.Split(',');
             string[] folders = syncFolders.Split(',');
-            if (source.Any((string folder) => filePath.Contains(Path.Combine("BepInEx", "plugins", folder))))
+            if (patterns.Any((string pattern) => filePath.Contains(Path.Combine("BepInEx", "plugins", pattern))))
             {
                 Log.Logger.LogDebug("File Pattern no sync: " + filePath);
                 return false;
             }
-            if (array.Contains(Path.GetFileName(filePath)))
+            if (fileNames.Contains(Path.GetFileName(filePath)))
             {
                 Log.Logger.LogDebug("File no sync: " + filePath);
                 return false;
@@ -445,14 +431,14 @@ namespace FileHashSync
                 return true;
             }
             string directory = Path.GetDirectoryName(GetRelativePath(watchRoot, filePath));
-            bool flag = !string.IsNullOrWhiteSpace(directory) && folders.Contains(directory.Split(Path.DirectorySeparatorChar)[0]);
-            if (flag)
+            bool inSyncFolder = !string.IsNullOrWhiteSpace(directory) && folders.Contains(directory.Split(Path.DirectorySeparatorChar)[0]);
+            if (inSyncFolder)
             {
                 Log.Logger.LogDebug("File is exluded by folder pattern: " + filePath);
-                return flag;
+                return inSyncFolder;
             }
             Log.Logger.LogDebug("File is tagged for sync: " + filePath);
-            return flag;
+            return inSyncFolder;
         }
 
         /// <summary>
@@ -464,11 +450,9 @@ namespace FileHashSync
         /// </summary>
         private string GetRelativePath(string rootPath, string filePath)
         {
-            string text = rootPath;
-            char c = Path.DirectorySeparatorChar;
-            Uri relativeUri = new Uri(Path.GetFullPath(text) + c);
+            Uri rootUri = new Uri(Path.GetFullPath(rootPath) + Path.DirectorySeparatorChar);
             Uri uri = new Uri(Path.GetFullPath(filePath));
-            return Uri.UnescapeDataString(relativeUri.MakeRelativeUri(uri).ToString()).Replace('/', Path.DirectorySeparatorChar);
+            return Uri.UnescapeDataString(rootUri.MakeRelativeUri(uri).ToString()).Replace('/', Path.DirectorySeparatorChar);
         }
 
         /// <summary>
@@ -485,10 +469,10 @@ namespace FileHashSync
         /// </summary>
         private string ComputeFileHash(string filePath)
         {
-            using (MD5 mD = MD5.Create())
+            using (MD5 md5 = MD5.Create())
             using (FileStream inputStream = File.OpenRead(filePath))
             {
-                return BitConverter.ToString(mD.ComputeHash(inputStream)).Replace("-", "");
+                return BitConverter.ToString(md5.ComputeHash(inputStream)).Replace("-", "");
             }
         }
 
