@@ -27,9 +27,9 @@ namespace MessageSender
         static int resendIntervalMs = 5000;
         public static List<ZRpc> VerifiedRpcs = new List<ZRpc>();
 
-        public RpcMessenger(MonoBehaviour MonoBehaviour)
+        public RpcMessenger(MonoBehaviour host)
         {
-            coroutineHost = MonoBehaviour;
+            coroutineHost = host;
         }
 
         private static void ShowCenterMessage(string msg)
